@@ -20,9 +20,10 @@ namespace Instalator_Liczarka_2000.Tests
 		public FormGłównyTests()
 		{
 			// Mono zapamiętuje HOME przy starcie, a XDG_DESKTOP_DIR czyta za każdym razem
-			Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(Home, "Desktop"));
-			Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
-			Skrót = Path.Combine(Home, "Desktop", "Liczarka 2000.lnk");
+			string pulpit = Path.Combine(Home, "Desktop");
+			Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", pulpit);
+			Directory.CreateDirectory(pulpit);
+			Skrót = Path.Combine(pulpit, "Liczarka 2000.lnk");
 			Sprzątaj();
 		}
 
@@ -42,11 +43,10 @@ namespace Instalator_Liczarka_2000.Tests
 			Registry.LocalMachine.DeleteSubKeyTree(Klucz, false);
 		}
 
-		private FormGłówny Otwórz()
+		private void Otwórz()
 		{
 			form = new FormGłówny();
 			form.Show();
-			return form;
 		}
 
 		private static Button Przycisk(Form form, string nazwa)
