@@ -34,9 +34,9 @@ namespace Instalator_Liczarka_2000
 			InitializeComponent();
 
 			// Common Desktop
-			CommonDesktop = ReplaceUser(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
+			CommonDesktop = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
 			// Common Programs
-			CommonPrograms = ReplaceUser(Environment.GetFolderPath(Environment.SpecialFolder.Programs));
+			CommonPrograms = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
 			// Shotcut destination
 			ShortcutPath = CommonPrograms + @"\Liczarka 2000";
 			// Liczarka destination
@@ -120,16 +120,16 @@ namespace Instalator_Liczarka_2000
 					if (resName.StartsWith(PathInAssembly))
 					{
 						FilePath = LiczarkaPath + @"\" + resName.Substring(PathInAssembly.Length);
-						Stream stream = asm.GetManifestResourceStream(resName);
-						FileStream fileStream = new FileStream(FilePath, FileMode.Create);
-						BytesReaded = stream.Read(Buffer, 0, BUFSIZE);
-						while (BytesReaded > 0)
+						using (Stream stream = asm.GetManifestResourceStream(resName))
+						using (FileStream fileStream = new FileStream(FilePath, FileMode.Create))
 						{
-							fileStream.Write(Buffer, 0, BytesReaded);
 							BytesReaded = stream.Read(Buffer, 0, BUFSIZE);
+							while (BytesReaded > 0)
+							{
+								fileStream.Write(Buffer, 0, BytesReaded);
+								BytesReaded = stream.Read(Buffer, 0, BUFSIZE);
+							}
 						}
-						stream.Close();
-						fileStream.Close();
 					}
 				}
 			}
@@ -158,7 +158,7 @@ namespace Instalator_Liczarka_2000
 			{
 				DirectoryInfo pInfo = new DirectoryInfo(LiczarkaPath);
 				DirectorySecurity dSecurity = pInfo.GetAccessControl();
-				FileSystemRights fsr = FileSystemRights.Modify;
+				FileSystemRights fsr = FileSystemRights.ReadAndExecute;
 				AccessControlType act = AccessControlType.Allow;
 				InheritanceFlags inheritanceFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
 				PropagationFlags propagationFlags = PropagationFlags.None;
@@ -216,12 +216,15 @@ namespace Instalator_Liczarka_2000
 				RegistryKey subKey = uninstall.OpenSubKey("Liczarka 2000");
 				if (subKey != null)
 				{
+					subKey.Close();
 					uninstall.DeleteSubKeyTree("Liczarka 2000");
 				}
 				subKey = uninstall.CreateSubKey("Liczarka 2000");
 
 				subKey.SetValue("DisplayName", "Liczarka 2000");
 				subKey.SetValue("UninstallString", LiczarkaPath + @"\Instalator.exe");
+				subKey.Close();
+				uninstall.Close();
 			}
 			catch
 			{
@@ -288,8 +291,10 @@ namespace Instalator_Liczarka_2000
 				RegistryKey subKey = uninstall.OpenSubKey("Liczarka 2000");
 				if (subKey != null)
 				{
+					subKey.Close();
 					uninstall.DeleteSubKeyTree("Liczarka 2000");
 				}
+				uninstall.Close();
 			}
 			catch
 			{

@@ -8,22 +8,16 @@ using Xunit;
 
 namespace Instalator_Liczarka_2000.Tests
 {
-	// Pod Mono folder programu i Menu Start to "/Liczarka 2000"; pulpit, zwykle $HOME/Desktop, jest tu w folderze tymczasowym
+	// Pod Mono folder programu i Menu Start to "/Liczarka 2000", a wspólny pulpit to "/"
 	public class FormGłównyTests : IDisposable
 	{
 		private const string Folder = "/Liczarka 2000";
 		private const string Klucz = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Liczarka 2000";
-		private readonly string Home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-		private readonly string Skrót;
+		private const string Skrót = "/Liczarka 2000.lnk";
 		private FormGłówny form;
 
 		public FormGłównyTests()
 		{
-			// Mono zapamiętuje HOME przy starcie, a XDG_DESKTOP_DIR czyta za każdym razem
-			string pulpit = Path.Combine(Home, "Desktop");
-			Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", pulpit);
-			Directory.CreateDirectory(pulpit);
-			Skrót = Path.Combine(pulpit, "Liczarka 2000.lnk");
 			Sprzątaj();
 		}
 
@@ -31,7 +25,6 @@ namespace Instalator_Liczarka_2000.Tests
 		{
 			form?.Dispose();
 			Sprzątaj();
-			Directory.Delete(Home, true);
 		}
 
 		private static void Sprzątaj()
@@ -40,6 +33,7 @@ namespace Instalator_Liczarka_2000.Tests
 			{
 				Directory.Delete(Folder, true);
 			}
+			File.Delete(Skrót);
 			Registry.LocalMachine.DeleteSubKeyTree(Klucz, false);
 		}
 
