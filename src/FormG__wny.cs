@@ -152,7 +152,6 @@ namespace Instalator_Liczarka_2000
 
 
 			SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-			IdentityReference identity = sid;
 
 			try
 			{
@@ -163,7 +162,7 @@ namespace Instalator_Liczarka_2000
 				InheritanceFlags inheritanceFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
 				PropagationFlags propagationFlags = PropagationFlags.None;
 
-				FileSystemAccessRule fsAccessRule = new FileSystemAccessRule(identity, fsr, inheritanceFlags, propagationFlags, act);
+				FileSystemAccessRule fsAccessRule = new FileSystemAccessRule(sid, fsr, inheritanceFlags, propagationFlags, act);
 				dSecurity.AddAccessRule(fsAccessRule);
 				pInfo.SetAccessControl(dSecurity);
 			}
