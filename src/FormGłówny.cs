@@ -15,7 +15,7 @@ namespace Instalator_Liczarka_2000
 {
 	public class FormGłówny : System.Windows.Forms.Form
 	{
-		private System.ComponentModel.IContainer components;
+		private System.ComponentModel.IContainer components = null;
 		private System.Windows.Forms.Label label2;
 		private System.Windows.Forms.Button buttonInstaluj;
 		private System.Windows.Forms.Button buttonOdinstaluj;
