@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Instalator_Liczarka_2000.Tests
 {
-	// Pod Mono folder programu i Menu Start to "/Liczarka 2000", a wspólny pulpit to "/"
+	// Pod Mono folder programu i Menu Start to "/Liczarka 2000", a wspólny pulpit to pusta ścieżka, więc skrót to "/Liczarka 2000.lnk"
 	public class FormGłównyTests : IDisposable
 	{
 		private const string Folder = "/Liczarka 2000";
